@@ -33,7 +33,7 @@ namespace GALREVAN.Metadata.BusinessSqlServer
             services.AddDbContextPool<MetadataSqlServerDbContext>(x => x.UseSqlServer(
                 dbSetings.ConnectionString), 
                 poolSize: 1024);
-            services.AddScoped<IMetaClassRepository, SqlMetaClassRepository>();
+            services.AddScoped<IMetaClassRepository, ParticleCachedMetaClassRepository>();
             services.AddScoped<IMetaClassService, SqlMetaClassService>();
 
             return services;

@@ -31,9 +31,8 @@ namespace GALREVAN.Metadata.BusinessSqlServer.Implementations
 
         public override async Task<MetaClass> FindAsync(Guid applicationId, Guid id)
         {
-            var cacheKey = BuildCacheKey(applicationId);
-            // The result is stored under the per-application key, the same key that ListAllAsync
-            // uses for its list.
+            var cacheKey = BuildCacheKey(applicationId, id);
+            // The result is stored under its own key, under the prefix that InvalidCache clears.
             return await _cacheService.GetOrCreate(cacheKey, async () => await FindWithoutCacheAsync(applicationId, id));
         }
 
@@ -62,8 +61,8 @@ WHERE
 
         public override async Task<MetaClass> FindByCodeAsync(Guid applicationId, string code)
         {
-            var cacheKey = BuildCacheKey(applicationId);
-            // Uses the per-application key too, so writes clear it through InvalidCache.
+            var cacheKey = BuildCacheKey(applicationId, code);
+            // Uses its own key too, under the prefix that InvalidCache clears.
             return await _cacheService.GetOrCreate(cacheKey, async () => await FindByCodeWithoutCacheAsync(applicationId, code));
         }
 

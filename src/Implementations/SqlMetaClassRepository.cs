@@ -308,10 +308,9 @@ namespace GALREVAN.Metadata.BusinessSqlServer.Implementations
 
             for (int index = 0; index < keywords.Count(); index++)
             {
-                // Parameter names are numbered only by position in this call, so Name,
-                // FullTextSearch and ListTextSearch all start at @ListTextSearch0; TryAdd keeps
-                // the first value added for a given name.
-                var paramName = $"@ListTextSearch{index}";
+                // Parameter names are numbered by the count of parameters so far, so Name,
+                // FullTextSearch and ListTextSearch never share a name.
+                var paramName = $"@ListTextSearch{conditionParameters.Count}";
                 expression += " OR" + keywordsColumn.BuildContainsQueryString(paramName);
                 conditionParameters.TryAdd(paramName, keywords.ElementAt(index));
             }
@@ -358,19 +357,19 @@ namespace GALREVAN.Metadata.BusinessSqlServer.Implementations
         }
 
         /// <summary>
-        /// Returns the same key as the per-application overload; the code is not part of it.
+        /// One key per code in an application, under the same prefix as the list.
         /// </summary>
         public virtual string BuildCacheKey(Guid applicationId, string code)
         {
-            return $"{CachePrefix}{applicationId}";
+            return $"{CachePrefix}{applicationId}-Code-{code}";
         }
 
         /// <summary>
-        /// Returns the same key as the per-application overload; the id is not part of it.
+        /// One key per id in an application, under the same prefix as the list.
         /// </summary>
         public virtual string BuildCacheKey(Guid applicationId, Guid id)
         {
-            return $"{CachePrefix}{applicationId}";
+            return $"{CachePrefix}{applicationId}-Id-{id}";
         }
 
         public virtual string BuildCacheMasterKey()

@@ -1,0 +1,26 @@
+using GALREVAN.Framework;
+using GALREVAN.Metadata.Business.Models;
+using GALREVAN.Metadata.Entities;
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+
+namespace GALREVAN.Metadata.Business
+{
+    /// <summary>
+    /// Reads and writes the meta classes of an application.
+    /// </summary>
+    public interface IMetaClassRepository
+    {
+        Task<IEnumerable<MetaClass>> ListAllAsync(Guid applicationId);
+        Task<IEnumerable<MetaClass>> ListByIdsAsync(Guid applicationId, IEnumerable<Guid> ids);
+        Task<Pagination<MetaClass>> GetAllAsync(Guid applicationId, MetaClassQueryModel queryModel);
+        Task<MetaClass> FindAsync(Guid applicationId, Guid id);
+        Task<MetaClass> FindByCodeAsync(Guid applicationId, string code);
+        Task<MetaClass> SaveAsync(Guid applicationId, MetaClass metaClass);
+        Task<IEnumerable<MetaClass>> SaveAsync(Guid applicationId, IEnumerable<MetaClass> metaClasses);
+        Task<MetaClass> DeleteAsync(Guid applicationId, Guid id);
+        Task<List<MetaClass>> DeleteManyAsync(Guid applicationId, Guid[] deleteIds);
+        Task<MetaClass> DeleteByCodeAsync(Guid applicationId, string code);
+    }
+}
