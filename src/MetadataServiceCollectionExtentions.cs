@@ -20,18 +20,18 @@ namespace GALREVAN.Metadata.BusinessSqlServer
 
             // MetadataDBSettings is used first. When it is missing or has a blank
             // ConnectionString, the shared DbSettings section is used instead.
-            var dbSetings = configuration.GetSection(nameof(MetadataDBSettings)).Get<MetadataDBSettings>();
+            var dbSettings = configuration.GetSection(nameof(MetadataDBSettings)).Get<MetadataDBSettings>();
 
             // If can not get DB settings from MetadataDBSettings, load from DbSettings
-            if (dbSetings == null || string.IsNullOrWhiteSpace(dbSetings.ConnectionString))
+            if (dbSettings == null || string.IsNullOrWhiteSpace(dbSettings.ConnectionString))
             {
-                dbSetings = configuration.GetSection("DbSettings").Get<MetadataDBSettings>();
+                dbSettings = configuration.GetSection("DbSettings").Get<MetadataDBSettings>();
             }
 
             // Pooled contexts are reused up to 1024 instances, so the context must hold no state
             // between requests.
             services.AddDbContextPool<MetadataSqlServerDbContext>(x => x.UseSqlServer(
-                dbSetings.ConnectionString), 
+                dbSettings.ConnectionString), 
                 poolSize: 1024);
             services.AddScoped<IMetaClassRepository, ParticleCachedMetaClassRepository>();
             services.AddScoped<IMetaClassService, SqlMetaClassService>();
